@@ -57,10 +57,13 @@ public sealed class DaldaZoPlugin : BaseUnityPlugin
         };
         if (address == null)
             return;
-        if (scene.name == "Tut_01" ? !_config.TutorialTextEnabled.Value : !_config.EnableSceneInjection.Value)
+        var (toggle, setting) = scene.name == "Tut_01"
+            ? (_config.TutorialTextEnabled, "TutorialText")
+            : (_config.EnableSceneInjection, "EnableSceneInjection");
+        if (!toggle.Value)
         {
             session.Proceed = false;
-            session.SkipReason = scene.name == "Tut_01" ? "TutorialText is off" : "EnableSceneInjection is off";
+            session.SkipReason = setting + " is off";
         }
         if (!session.Proceed)
         {

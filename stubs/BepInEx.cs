@@ -78,12 +78,10 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null, params object[] tags)
         {
             Description = description;
-            AcceptableValues = acceptableValues;
             Tags = tags;
         }
 
         public string Description { get; }
-        public AcceptableValueBase? AcceptableValues { get; }
         public object[] Tags { get; }
     }
 
