@@ -1,27 +1,48 @@
 // Each job run through the example host, as a user would.
+using Silksong.ModMenu.Plugin;
+using UnityEngine.AddressableAssets;
+using UnityEngine.ResourceManagement.ResourceLocations;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public sealed class JobTests
 {
+    private static readonly string DaldaZoDll = Path.Combine(AppContext.BaseDirectory, "DaldaZo.dll");
     private readonly string _dir = Directory.CreateTempSubdirectory("daldazo").FullName;
+    private Host _host = null!;
 
-    private string Play(string scenario)
+    private string Play(string scenario, Action<Host>? load = null, string csv = "positions.csv")
     {
         var log = new StringWriter();
         Console.SetOut(log);
-        var host = new Host(Path.Combine(_dir, "config"));
-        host.LoadFrom(typeof(Benchwarp.Events.ModEvents).Assembly.Location);
-        host.LoadFrom(Path.Combine(AppContext.BaseDirectory, "DaldaZo.dll"));
-        host.Start();
-        host.Run(new StringReader($"set Tracking CsvRelativePath {_dir}/positions.csv\n" + scenario));
-        host.Quit();
+        _host = new Host(Path.Combine(_dir, "config"));
+        (load ?? (host =>
+        {
+            host.LoadFrom(typeof(Benchwarp.Events.ModEvents).Assembly.Location);
+            host.LoadFrom(DaldaZoDll);
+        }))(_host);
+        _host.Start();
+        _host.Run(new StringReader($"set Tracking CsvRelativePath {_dir}/{csv}\n" + scenario));
+        _host.Quit();
         return log.ToString();
     }
 
-    private string[] Events() => File.ReadAllLines(Directory.GetFiles(_dir, "positions_*.csv").Single())
+    private string[] Events(string dir = "") => File.ReadAllLines(Directory.GetFiles(Path.Combine(_dir, dir), "positions_*.csv").Single())
         .Skip(1).Select(l => string.Join(",", l.Split(',')[1..3])).ToArray();
+
+    [Fact]
+    public void SettingsAreBoundAndEditedValueIsRead()
+    {
+        Play("");
+        var cfg = Path.Combine(_dir, "config", "daldazo.cfg");
+        var text = File.ReadAllText(cfg);
+        Assert.Contains("## Seconds between sample rows while in a gameplay room.", text);
+        Assert.Contains("# Default value: 60", text);
+        Assert.IsType<ConfigEntrySubgroup>(Assert.Single(_host.Plugins[^1].Config["General", "TutorialText"].Description.Tags));
+        File.WriteAllText(cfg, text.Replace("EnableSceneInjection = false", "EnableSceneInjection = true", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains("scene Belltown loaded; roots: [daldazo_root]", Play("scene Belltown"));
+    }
 
     [Fact]
     public void WalkAndWarpsGiveRows()
@@ -31,11 +52,21 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void CatalogRedirectsShippedBundlesAndStripsGameIds()
+    {
+        var log = Play("scene Tut_01");
+        Assert.Matches(@"Rewrite bundle -> .*addressables.StandaloneWindows64.daldazo_assets_all_\w+\.bundle \(exists=True\)", log);
+        var game = new ResourceLocationBase("k", "game/(reference)scenes_0123456789abcdef0123456789ABCDEF.bundle");
+        Assert.Equal("game/scenes.bundle", Addressables.InternalIdTransformFunc!(game));
+    }
+
+    [Fact]
     public void SceneInjectionFollowsToggles()
     {
-        var log = Play("scene Belltown\nset General EnableSceneInjection true\nscene Belltown\nscene Tut_01");
+        var log = Play("scene Belltown\nset General EnableSceneInjection true\nscene Belltown\nscene Tut_01\nset General TutorialText false\nscene Tut_01");
         Assert.Contains("Skipping injection in Belltown: EnableSceneInjection is off", log);
         Assert.Contains("scene Belltown loaded; roots: [daldazo_root]", log);
         Assert.Contains("scene Tut_01 loaded; roots: [evbelia_tut_root]", log);
+        Assert.Contains("Skipping injection in Tut_01: TutorialText is off", log);
     }
 }
