@@ -1,4 +1,5 @@
 // Each job run through the example host, as a user would.
+using BepInEx;
 using Silksong.ModMenu.Plugin;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.ResourceLocations;
@@ -12,7 +13,7 @@ public sealed class JobTests
     private readonly string _dir = Directory.CreateTempSubdirectory("daldazo").FullName;
     private Host _host = null!;
 
-    private string Play(string scenario, Action<Host>? load = null, string csv = "positions.csv")
+    private string Play(string scenario, Action<Host>? load = null, string csv = "positions.csv", bool quit = true)
     {
         var log = new StringWriter();
         Console.SetOut(log);
@@ -24,7 +25,8 @@ public sealed class JobTests
         }))(_host);
         _host.Start();
         _host.Run(new StringReader($"set Tracking CsvRelativePath {_dir}/{csv}\n" + scenario));
-        _host.Quit();
+        if (quit)
+            _host.Quit();
         return log.ToString();
     }
 
@@ -69,4 +71,64 @@ public sealed class JobTests
         Assert.Contains("scene Tut_01 loaded; roots: [evbelia_tut_root]", log);
         Assert.Contains("Skipping injection in Tut_01: TutorialText is off", log);
     }
+
+    // The branches the jobs rest on.
+
+    [Fact]
+    public void ExpiredPendingWarpLabelsNoArrival()
+    {
+        Play("scene A\nwait 0.1\nbenchwarp\nwait 31\nscene B\nwait 0.1");
+        Assert.Contains("warp,B", Events());
+    }
+
+    [Fact]
+    public void TrackingOffMidRoomWritesExit()
+    {
+        Play("scene A\nwait 0.1\nset General EnablePositionTracking false\nwait 0.1\nscene B\nwait 0.1");
+        Assert.Equal(new[] { "warp,A", "exit,A" }, Events());
+    }
+
+    [Fact]
+    public void FailedWriteIsKeptForNextFlush()
+    {
+        var blocker = Path.Combine(_dir, "blocked");
+        File.WriteAllText(blocker, "");
+        var log = Play("scene A\nwait 0.1", csv: "blocked/positions.csv", quit: false);
+        File.Delete(blocker);
+        _host.Run(new StringReader("wait 0.1\nmenu\nwait 0.1"));
+        Assert.Contains("Position CSV write failed", log);
+        Assert.Equal(new[] { "warp,A", "exit,A" }, Events("blocked"));
+    }
+
+    [Fact]
+    public void TemplateWithoutBaseNameOrExtension()
+    {
+        Play("scene A\nwait 0.1", csv: "sub/");
+        Assert.Matches(@"positions_\d{8}_\d{6}_[0-9a-f]{8}\.csv$", Directory.GetFiles(Path.Combine(_dir, "sub")).Single());
+    }
+
+    [Fact]
+    public void BenchwarpWithoutEventsWarnsAndTrackingGoesOn()
+    {
+        var log = Play("scene A\nwait 0.1", host =>
+        {
+            host.Load(typeof(BenchwarpWithoutEvents), typeof(BenchwarpWithoutEvents).Assembly.Location);
+            host.LoadFrom(DaldaZoDll);
+        });
+        Assert.Contains("Benchwarp is installed but DaldaZo could not hook ModEvents", log);
+        Assert.Equal(new[] { "warp,A", "exit,A" }, Events());
+    }
+
+    [Fact]
+    public void MissingCatalogIsLogged()
+    {
+        var log = Play("scene Tut_01", host => host.Load(typeof(DaldaZo.DaldaZoPlugin), Path.Combine(_dir, "DaldaZo.dll")));
+        Assert.Contains("Addressables catalog missing", log);
+        Assert.Contains("scene Tut_01 loaded; roots: []", log);
+    }
+}
+
+[BepInPlugin("io.github.homothetyhk.benchwarp", "Benchwarp", "1.0.0")]
+public sealed class BenchwarpWithoutEvents : BaseUnityPlugin
+{
 }
