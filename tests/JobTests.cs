@@ -96,6 +96,7 @@ public sealed class JobTests
         var log = Play("scene A\nwait 0.1", csv: "blocked/positions.csv", quit: false);
         File.Delete(blocker);
         _host.Run(new StringReader("wait 0.1\nmenu\nwait 0.1"));
+        _host.Quit();
         Assert.Contains("Position CSV write failed", log);
         Assert.Equal(new[] { "warp,A", "exit,A" }, Events("blocked"));
     }
