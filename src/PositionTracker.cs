@@ -46,12 +46,14 @@ internal sealed class PositionTracker
     private float _nextSampleAt;
     private float _nextFlushAt;
     /// <summary>
-    /// Movement window: its start time, its origin, and the furthest distance from that origin seen
-    /// since, used to judge whether a room change was a teleport.
+    /// Movement window: its start time, its origin, the furthest distance from that origin seen
+    /// since, and the peak of the window before it, used to judge whether a room change was a
+    /// teleport.
     /// </summary>
     private float _movementWindowStart;
     private Vector3 _movementWindowOrigin;
     private float _movementInWindow;
+    private float _movementInPreviousWindow;
     /// <summary>
     /// Set by NotifyPendingWarp and consumed by the next arrival, unless _pendingWarpUntil has
     /// passed.
@@ -237,25 +239,29 @@ internal sealed class PositionTracker
         Vector3.Distance(pos, previous) >= WarpDistance();
 
     private bool LikelyTeleportArrival() =>
-        _movementInWindow < WalkThreshold();
+        Mathf.Max(_movementInWindow, _movementInPreviousWindow) < WalkThreshold();
 
     private void ResetMovementWindow(Vector3 pos, float now)
     {
         _movementWindowStart = now;
         _movementWindowOrigin = pos;
         _movementInWindow = 0f;
+        _movementInPreviousWindow = 0f;
     }
 
     /// <summary>
-    /// Once the window is older than MovementWindowSeconds it restarts at the current position. The
-    /// peak is the largest straight-line distance from the origin, so walking away and back counts
-    /// only the furthest point.
+    /// Once the window is older than MovementWindowSeconds it restarts at the current position and
+    /// its peak is kept as the previous window's, so a door walked through just after the restart
+    /// still counts the walking before it. The peak is the largest straight-line distance from the
+    /// origin, so walking away and back counts only the furthest point.
     /// </summary>
     private void UpdateMovementWindow(Vector3 pos, float now)
     {
         if (now - _movementWindowStart > MovementWindowSeconds())
         {
+            var peak = _movementInWindow;
             ResetMovementWindow(pos, now);
+            _movementInPreviousWindow = peak;
             return;
         }
         _movementInWindow = Mathf.Max(

@@ -49,8 +49,8 @@ public sealed class JobTests
     [Fact]
     public void WalkAndWarpsGiveRows()
     {
-        Play("scene A\nhero 0 0\nwait 1.5\nhero 5 0\nwait 0.5\nscene B\nwait 0.1\nbenchwarp\nscene C\nwait 0.1\ndoorwarp\nscene D\nwait 0.1\nmenu\nwait 0.1");
-        Assert.Equal(new[] { "warp,A", "sample,A", "exit,A", "enter,B", "exit,B", "bench_warp,C", "exit,C", "door_warp,D", "exit,D" }, Events());
+        Play("scene A\nhero 0 0\nwait 1.5\nhero 5 0\nwait 0.5\nscene B\nwait 0.1\nbenchwarp\nscene C\nwait 0.1\ndoorwarp\nscene D\nwait 0.1\nhero 0 0\nwait 1.5\nhero 5 0\nwait 0.7\nscene E\nwait 0.1\nmenu\nwait 0.1");
+        Assert.Equal(new[] { "warp,A", "sample,A", "exit,A", "enter,B", "exit,B", "bench_warp,C", "exit,C", "door_warp,D", "sample,D", "sample,D", "exit,D", "enter,E", "exit,E" }, Events());
     }
 
     [Fact]
