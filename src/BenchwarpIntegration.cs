@@ -45,8 +45,17 @@ internal sealed class BenchwarpIntegration : IDisposable
         var modEvents = pluginInfo.Instance!.GetType().Assembly.GetType("Benchwarp.Events.ModEvents")
             ?? throw new InvalidOperationException("Benchwarp.Events.ModEvents type not found.");
 
-        Subscribe(modEvents, "OnBenchwarp", CreateBenchwarpHandler());
-        Subscribe(modEvents, "OnDoorwarp", CreateDoorwarpHandler(modEvents.GetEvent("OnDoorwarp")));
+        try
+        {
+            Subscribe(modEvents, "OnBenchwarp", CreateBenchwarpHandler());
+            Subscribe(modEvents, "OnDoorwarp", CreateDoorwarpHandler(modEvents.GetEvent("OnDoorwarp")));
+        }
+        catch
+        {
+            // No instance reaches TryCreate's caller, so what was attached is detached here.
+            Dispose();
+            throw;
+        }
     }
 
     public static bool TryCreate(PositionTracker tracker, ManualLogSource log, out BenchwarpIntegration? integration)
