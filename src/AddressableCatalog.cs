@@ -122,6 +122,8 @@ internal sealed class AddressableCatalog
         {
             var error = catalog.IsValid() ? catalog.OperationException?.ToString() : "handle released";
             _log.LogError("LoadContentCatalogAsync failed: " + error);
+            if (catalog.IsValid())
+                Addressables.Release(catalog);
             yield break;
         }
 
