@@ -13,9 +13,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx.Logging;
-using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.AddressableAssets.ResourceLocators;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
 

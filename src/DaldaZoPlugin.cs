@@ -8,7 +8,6 @@
 using System.Collections;
 using System.IO;
 using BepInEx;
-using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.SceneManagement;

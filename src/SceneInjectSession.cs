@@ -1,9 +1,7 @@
 /*
  * Carries a proceed flag, an optional skip reason and an optional GameObject callback.
  */
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace DaldaZo;
 
