@@ -114,8 +114,8 @@ internal sealed class PluginConfig
         {
             var rest = new LocalizedText[path.Length - 1];
             for (var i = 1; i < path.Length; i++)
-                rest[i - 1] = (LocalizedText)path[i];
-            return new ConfigEntrySubgroup((LocalizedText)path[0], rest);
+                rest[i - 1] = path[i];
+            return new ConfigEntrySubgroup(path[0], rest);
         }
 
         // The null argument applies no acceptable-value range.

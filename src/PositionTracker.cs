@@ -282,9 +282,8 @@ internal sealed class PositionTracker
         var bytes = new byte[16];
         using (var rng = RandomNumberGenerator.Create())
             rng.GetBytes(bytes);
-        var now = DateTime.UtcNow;
         _sessionId = ToHex(bytes);
-        _csvPath = BuildSessionCsvPath(_pluginDir, _config.TrackingCsvRelativePath.Value, now, _sessionId);
+        _csvPath = BuildSessionCsvPath(_pluginDir, _config.TrackingCsvRelativePath.Value, DateTime.UtcNow, _sessionId);
         _nextFlushAt = Time.unscaledTime + FlushInterval();
         _log.LogInfo($"Position tracking session {_sessionId} -> {_csvPath}");
     }
@@ -310,11 +309,10 @@ internal sealed class PositionTracker
         if (string.IsNullOrEmpty(_sessionId) || string.IsNullOrEmpty(scene))
             return;
 
-        var now = DateTime.UtcNow;
         var inv = CultureInfo.InvariantCulture;
         // Invariant culture keeps the decimal point from clashing with the comma separator, and
         // "0.###" rounds to three places, so 1.23456 becomes 1.235.
-        _buffer.Append(now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", inv))
+        _buffer.Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", inv))
             .Append(',')
             .Append(eventName)
             .Append(',')
