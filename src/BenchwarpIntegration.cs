@@ -101,10 +101,10 @@ internal sealed class BenchwarpIntegration : IDisposable
         if (parameters.Length != 2)
             throw new InvalidOperationException("OnDoorwarp has unexpected signature.");
 
-        var holderMethod = typeof(BenchwarpIntegration)
+        var handlerMethod = typeof(BenchwarpIntegration)
             .GetMethod(nameof(HandleDoorwarp), BindingFlags.NonPublic | BindingFlags.Instance)!
             .MakeGenericMethod(parameters[0].ParameterType, parameters[1].ParameterType);
-        return Delegate.CreateDelegate(handlerType, this, holderMethod);
+        return Delegate.CreateDelegate(handlerType, this, handlerMethod);
     }
 
     /// <summary>
