@@ -241,12 +241,12 @@ internal sealed class PositionTracker
     private bool LikelyTeleportArrival() =>
         Mathf.Max(_movementInWindow, _movementInPreviousWindow) < WalkThreshold();
 
-    private void ResetMovementWindow(Vector3 pos, float now)
+    private void ResetMovementWindow(Vector3 pos, float now, float previousPeak = 0f)
     {
         _movementWindowStart = now;
         _movementWindowOrigin = pos;
         _movementInWindow = 0f;
-        _movementInPreviousWindow = 0f;
+        _movementInPreviousWindow = previousPeak;
     }
 
     /// <summary>
@@ -259,9 +259,7 @@ internal sealed class PositionTracker
     {
         if (now - _movementWindowStart > MovementWindowSeconds())
         {
-            var peak = _movementInWindow;
-            ResetMovementWindow(pos, now);
-            _movementInPreviousWindow = peak;
+            ResetMovementWindow(pos, now, _movementInWindow);
             return;
         }
         _movementInWindow = Mathf.Max(
